@@ -224,7 +224,7 @@ namespace shareFunction01
             // A second dictionary is filled because an entry cannot be changed while the first one
             // is being enumerated.
             foreach (var item in tmpReturn)
-                tmpReturn2.Add(item.Key, ConversionHelper.CleanInput(item.Value));
+                tmpReturn2.Add(item.Key, DBfun.CleanInput(item.Value));
 
             if (!String.IsNullOrWhiteSpace(Default_Year))
             {

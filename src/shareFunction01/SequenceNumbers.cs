@@ -265,7 +265,7 @@ AND acvSubNo=( case when ISNULL(@acmNo1,@tsbDecideSeq) = @tsbDecideSeq  then   1
 
             paramsList.AddRange(pararms);
 
-            int RunResult = DBfun.myRunSQLCmd(sqlString, ConfigExt.GetConnectionString("SqlDbConnStr"), paramsList);
+            int RunResult = DBfun.myRunSQLCmd(sqlString, DBAccessDapper.getSQLDBConnectionString, paramsList);
 
             return RunResult;
         }
