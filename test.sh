@@ -3,7 +3,8 @@
 set -euo pipefail
 source "$(dirname "$0")/scripts/setup.sh"
 install_packages
-build tests/shareFunction01.Tests.csproj
+build stubs/SqlServer/SqlServerStandIn.csproj tests/shareFunction01.Tests.csproj
+start_database
 
 cd "$top/tests/bin/Release/net48"
 runner=$(ls "$HOME"/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
