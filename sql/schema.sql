@@ -64,6 +64,10 @@ CREATE TABLE dbo.tsbPayOffset (
     tsbApplyNoPre int NULL, tsbDecideNoPre int NULL, tsbApplySeqPre int NULL, tsbDecideSeqPre int NULL,
     tsbPayeeNo nvarchar(50) NULL, tsbPayeeName nvarchar(200) NULL, tsbOutlayCode nvarchar(50) NULL, tsbPreMoney money NULL)
 GO
+CREATE TABLE dbo.tsbEstimate (
+    tsbYear int NOT NULL, tsbApplyNo int NOT NULL, tsbEstimateNo int NULL, tsbApplySeq int NULL, tsbDecideNo int NULL,
+    tsbDecideSeq int NULL, tsbOutlayCode nvarchar(50) NULL)
+GO
 CREATE TABLE dbo.tsbReceipt (
     tsbYear int NOT NULL, tsbApplyNo int NOT NULL, tsbApplySeq int NULL, tsbDecideNo int NULL, tsbDecideSeq int NULL,
     tsbPrePayYear int NULL, tsbPrePayNo int NULL, tsbPayYear int NULL, tsbPayNo int NULL, tsbReceiveMoney money NULL)

@@ -246,9 +246,9 @@ namespace shareFunction01
           }
         }
 
-        oConn.Open();
-        // A caller-supplied transaction is reused; otherwise a new one wraps just this statement,
-        // so it commits or rolls back on its own.
+        if (oConn.State != ConnectionState.Open) oConn.Open();
+        // A caller-supplied transaction is reused and left to the caller; otherwise a new one wraps
+        // just this statement, so it commits or rolls back on its own.
         tempTrans = (tmpTran as SqlTransaction) ?? oConn.BeginTransaction();
 
         WriteDapperSqlLog(tmpSQL, parameters);
@@ -256,12 +256,12 @@ namespace shareFunction01
         var result = oConn.Execute(tmpSQL, parameters
           , transaction: tempTrans
           , commandTimeout: tmpCommandTimeout, commandType: tmpcommandType);   //Dapper
-        tempTrans.Commit();
+        if (tmpTran == null) tempTrans.Commit();
         return result;
       }
       catch (Exception ex)
       {
-        if (tempTrans != null)
+        if (tempTrans != null && tmpTran == null)
           tempTrans.Rollback();
         // The rollback happens first, and then a bare throw keeps the original stack trace.
         throw;
@@ -296,7 +296,7 @@ namespace shareFunction01
           parameters.AddDynamicParams(tmpParameters.ToArray());
         }
 
-        oConn.Open();
+        if (oConn.State != ConnectionState.Open) oConn.Open();
         tempTrans = (tmpTran as SqlTransaction) ?? oConn.BeginTransaction();
 
         WriteDapperSqlLog(tmpSQL, parameters);
@@ -304,12 +304,12 @@ namespace shareFunction01
         var result = oConn.Execute(tmpSQL, parameters
           , transaction: tempTrans
           , commandTimeout: tmpCommandTimeout, commandType: tmpcommandType);   //Dapper
-        tempTrans.Commit();
+        if (tmpTran == null) tempTrans.Commit();
         return result;
       }
       catch (Exception ex)
       {
-        if (tempTrans != null)
+        if (tempTrans != null && tmpTran == null)
           tempTrans.Rollback();
         throw;
       }
@@ -387,7 +387,7 @@ string tmpSQL
         }
 
 
-        oConn.Open();
+        if (oConn.State != ConnectionState.Open) oConn.Open();
         tempTrans = (tmpTran as SqlTransaction) ?? oConn.BeginTransaction();
 
         // buffered: true reads all rows into memory before Commit and Close run, so the caller can
@@ -396,12 +396,12 @@ string tmpSQL
           , transaction: tempTrans
           , commandTimeout: tmpCommandTimeout, commandType: tmpcommandType
           ).AsEnumerable();
-        tempTrans.Commit();
+        if (tmpTran == null) tempTrans.Commit();
         return result;
       }
       catch (Exception ex)
       {
-        if (tempTrans != null)
+        if (tempTrans != null && tmpTran == null)
           tempTrans.Rollback();
         throw;
       }

@@ -1,0 +1,123 @@
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using Xunit;
+using static shareFunction01.Tests.DatabaseHelper;
+
+namespace shareFunction01.Tests
+{
+    [Collection("Database")]
+    public class DataAccessTests
+    {
+        private static readonly string ConnStr = ConfigurationManager.ConnectionStrings["SqlDbConnStr"].ConnectionString;
+        private const string InsertApply = "insert into tsbApply (tsbYear, tsbApplyNo, tsbPlanCode) values (@y, @n, @p)";
+
+        public class ApplyRow
+        {
+            public int tsbApplyNo { get; set; }
+            public string tsbPlanCode { get; set; }
+        }
+
+        private static List<SqlParameter> getApplyParameters(int tmpNo, string tmpPlan)
+        {
+            return new List<SqlParameter> { new SqlParameter("@y", 113), new SqlParameter("@n", tmpNo), new SqlParameter("@p", (object)tmpPlan ?? System.DBNull.Value) };
+        }
+
+        [Fact]
+        public void DapperRunsReadAndWriteAndLogTheirSql()
+        {
+            clearTables("tsbApply");
+            File.Delete("SQL.txt");
+            DBAccessDapper tmpDb = new DBAccessDapper();
+            Assert.Equal(ConnStr, DBAccessDapper.getSQLDBConnectionString);
+
+            Assert.Equal(1, tmpDb.myRunSQLCmd_Dapper(InsertApply, ConnStr, getApplyParameters(1, "P01")));
+            Assert.Equal(1, tmpDb.myRunSQLCmd_Dapper(InsertApply, ConnStr, new Dictionary<string, object> { { "y", 113 }, { "n", 2 }, { "p", null } }));
+            Assert.Equal(1, tmpDb.myRunSQLCmd_Dapper(InsertApply, getApplyParameters(3, "P03")));
+            Assert.Equal(1, tmpDb.myRunSQLCmd_Dapper(InsertApply, new Dictionary<string, object> { { "y", 113 }, { "n", 4 }, { "p", "P04" } }));
+
+            // With the caller's connection and transaction, the caller decides: here it rolls back.
+            using (SqlConnection tmpConn = new SqlConnection(ConnStr))
+            {
+                tmpConn.Open();
+                SqlTransaction tmpTran = tmpConn.BeginTransaction();
+                Assert.Equal(1, tmpDb.myRunSQLCmd_Dapper(InsertApply, getApplyParameters(5, "P05"), tmpConn, tmpTran));
+                Assert.Equal(1, tmpDb.myRunSQLCmd_Dapper(InsertApply, new Dictionary<string, object> { { "y", 113 }, { "n", 6 }, { "p", "P06" } }, tmpConn, tmpTran));
+                Assert.Equal(6, tmpDb.getDataList<ApplyRow>("select tsbApplyNo from tsbApply", tmpConn, tmpTran).Count());
+                tmpTran.Rollback();
+            }
+
+            List<ApplyRow> tmpRows = tmpDb.getDataList<ApplyRow>("select * from tsbApply where tsbYear = @y order by tsbApplyNo", null, null,
+                new List<SqlParameter> { new SqlParameter("@y", 113) }).ToList();
+            Assert.Equal(new[] { 1, 2, 3, 4 }, tmpRows.Select(x => x.tsbApplyNo));
+            Assert.Null(tmpRows[1].tsbPlanCode);
+            Assert.Equal("P03", tmpDb.getDataList<ApplyRow>("select * from tsbApply where tsbApplyNo = @n", ConnStr, new List<SqlParameter> { new SqlParameter("@n", 3) }).Single().tsbPlanCode);
+            Assert.Equal(4, tmpDb.getDT("select * from tsbApply").Rows.Count);
+            Assert.Null(tmpDb.getDT("  "));
+
+            string tmpLog = File.ReadAllText("SQL.txt");
+            Assert.Contains("SET @p = N'P01'", tmpLog);
+            Assert.Contains("SET @p = NULL", tmpLog);
+            Assert.Contains(InsertApply, tmpLog);
+        }
+
+        [Fact]
+        public void ConnectionStringSetInCodeOverridesTheConfig()
+        {
+            try
+            {
+                DBAccessDapper.Setconnection("Data Source=127.0.0.1,1;Connect Timeout=2");
+                Assert.Equal("Data Source=127.0.0.1,1;Connect Timeout=2", DBAccessDapper.getSQLDBConnectionString);
+                Assert.Throws<SqlException>(() => new DBAccessDapper().myRunSQLCmd_Dapper("select 1", new List<SqlParameter>()));
+            }
+            finally
+            {
+                DBAccessDapper.Setconnection(null);
+            }
+            Assert.Equal(ConnStr, DBAccessDapper.getSQLDBConnectionString);
+        }
+
+        [Fact]
+        public void DataTablesAreInsertedUpdatedAndDeleted()
+        {
+            clearTables("tsbApply");
+            DataTable tmpTable = new DataTable("tsbApply");
+            tmpTable.Columns.Add("tsbYear", typeof(int));
+            tmpTable.Columns.Add("tsbApplyNo", typeof(int));
+            tmpTable.Columns.Add("tsbPlanCode", typeof(string));
+            tmpTable.Columns.Add("tsbMoney", typeof(decimal));
+            tmpTable.Rows.Add(113, 1, "P01", 100m);
+            tmpTable.Rows.Add(113, 2, "P02", 200m);
+            DataSet tmpSet = new DataSet();
+            tmpSet.Tables.Add(tmpTable);
+            List<string> tmpKeys = new List<string> { "tsbYear", "tsbApplyNo" };
+
+            Assert.Equal(2, DBfun.InsertDataFromDataTable(ConnStr, tmpSet));
+            tmpTable.Rows[0]["tsbMoney"] = 150m;
+            Assert.Equal(2, DBfun.UpdateDataFromDataTable(ConnStr, tmpSet, tmpKeys));
+
+            SqlConnection tmpConn = new SqlConnection(ConnStr);
+            SqlTransaction tmpTran = null;
+            DataTable tmpRead = DBfun.getDatatable("select * from tsbApply where tsbMoney > @m order by tsbApplyNo", ref tmpConn, ref tmpTran, new[] { new SqlParameter("@m", 120m) });
+            tmpConn.Close();
+            Assert.Equal(new[] { 150m, 200m }, tmpRead.Rows.Cast<DataRow>().Select(r => (decimal)r["tsbMoney"]));
+
+            DataTable tmpEdit = new DataTable();
+            tmpEdit.Columns.Add("tsbMoney", typeof(decimal));
+            tmpEdit.Rows.Add(1m);
+            string tmpUpdate = UpdateSqlBuilder.getExtra_UpdateData("tsbApply", new Dictionary<string, object> { { "tsbYear", 113 }, { "tsbApplyNo", 2 } }, tmpEdit);
+            Assert.Contains("tsbPlanCode = 'P02'", tmpUpdate);
+            Assert.DoesNotContain("tsbMoney", tmpUpdate);
+            Assert.Contains("AND tsbApplyNo=2", tmpUpdate);
+            Assert.Equal("", UpdateSqlBuilder.getExtra_UpdateData("tsbApply", new Dictionary<string, object> { { "tsbApplyNo", 9 } }, tmpEdit));
+
+            Assert.Equal(1, DBfun.myRunSQLCmd("update tsbApply set tsbPlanCode = @p where tsbApplyNo = @n", ConnStr, new List<SqlParameter> { new SqlParameter("@p", "X"), new SqlParameter("@n", 1) }));
+            tmpTable.Rows.RemoveAt(1);
+            DBfun.DelDataFromDataTable(ConnStr, tmpSet, tmpKeys);
+            Assert.Equal(2, (int)getRows("select tsbApplyNo from tsbApply").Rows[0][0]);
+        }
+    }
+}
