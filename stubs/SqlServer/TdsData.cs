@@ -44,6 +44,8 @@ public class Reader
             case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F: return new TypeInfo(type, U8(), 0, 0);
             case 0xA7: case 0xAF: case 0xE7: case 0xEF: { int len = U16(); Skip(5); return new TypeInfo(type, len, 0, 0); }
             case 0xA5: case 0xAD: return new TypeInfo(type, U16(), 0, 0);
+            case 0x23: case 0x63: { int len = (int)Integer(4); Skip(5); return new TypeInfo(type, len, 0, 0); }
+            case 0x22: return new TypeInfo(type, (int)Integer(4), 0, 0);
             default: throw new NotSupportedException($"TDS type 0x{type:X2}");
         }
     }
@@ -58,6 +60,14 @@ public class Reader
             case 0x3B: case 0x3E: return Float(info.MaxLength);
             case 0x3C: case 0x7A: return Money(info.MaxLength);
             case 0x3A: case 0x3D: return DateTimeValue(info.MaxLength);
+        }
+        if (info.Type is 0x22 or 0x23 or 0x63)
+        {
+            // TEXT, NTEXT, IMAGE: a 4-byte length (all ones for NULL), then the bytes.
+            int len = (int)Integer(4);
+            if (len == -1) return null;
+            var bytes = Bytes(len);
+            return info.Type == 0x22 ? bytes : info.Type == 0x63 ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);
         }
         if (info.Type is 0xA7 or 0xAF or 0xE7 or 0xEF or 0xA5 or 0xAD)
         {
