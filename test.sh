@@ -8,11 +8,13 @@ start_database
 
 cd "$top/tests/bin/Release/net48"
 runner=$(ls "$HOME"/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-set +e
-mono "$runner" shareFunction01.Tests.dll -noshadow "$@" | tee /tmp/xunit-output.$$
-status=${PIPESTATUS[0]}
-set -e
-grep -E "Total: [0-9]+" /tmp/xunit-output.$$ | sed -E 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/' \
-  | awk '{printf "%d passed, %d failed, %d skipped\n", $1-$2-$3-$4, $2+$3, $4}'
-rm -f /tmp/xunit-output.$$
+output=$(mktemp)
+status=0
+# Once a test makes an HttpContext, Mono's System.Web swaps in its web configuration for the whole
+# process, and App.config's settings are gone; so the Web Forms tests run in a process of their own.
+mono "$runner" shareFunction01.Tests.dll -noshadow -noclass shareFunction01.Tests.WebFormsTests "$@" | tee -a "$output" || status=1
+mono "$runner" shareFunction01.Tests.dll -noshadow -class shareFunction01.Tests.WebFormsTests "$@" | tee -a "$output" || status=1
+grep -E "Total: [0-9]+" "$output" | sed -E 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/' \
+  | awk '{t+=$1; f+=$2+$3; s+=$4} END {printf "%d passed, %d failed, %d skipped\n", t-f-s, f, s}'
+rm -f "$output"
 exit "$status"

@@ -9,7 +9,7 @@ export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 install_packages() {
   local missing=()
-  command -v mono >/dev/null 2>&1 && command -v csc >/dev/null 2>&1 || missing+=(mono-devel)
+  command -v mono >/dev/null 2>&1 && command -v mcs >/dev/null 2>&1 || missing+=(mono-devel)
   command -v mariadbd >/dev/null 2>&1 || missing+=(mariadb-server)
   if [ ${#missing[@]} -gt 0 ]; then
     echo "installing ${missing[*]}"

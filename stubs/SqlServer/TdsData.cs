@@ -242,10 +242,10 @@ public class Writer
             switch (kind)
             {
                 case ColumnKind.Bit: U8(1); U8((byte)(Convert.ToBoolean(v) ? 1 : 0)); break;
-                case ColumnKind.Int2: U8(2); Span<byte> s2 = stackalloc byte[2]; BinaryPrimitives.WriteInt16LittleEndian(s2, Convert.ToInt16(v)); ms.Write(s2); break;
+                case ColumnKind.Int2: U8(2); U16(unchecked((ushort)Convert.ToInt16(v))); break;
                 case ColumnKind.Int4: U8(4); I32(Convert.ToInt32(v)); break;
                 case ColumnKind.Int8: U8(8); I64(Convert.ToInt64(v)); break;
-                case ColumnKind.Float: U8(8); Span<byte> s8 = stackalloc byte[8]; BinaryPrimitives.WriteDoubleLittleEndian(s8, Convert.ToDouble(v)); ms.Write(s8); break;
+                case ColumnKind.Float: U8(8); I64(BitConverter.DoubleToInt64Bits(Convert.ToDouble(v))); break;
                 case ColumnKind.Decimal:
                     {
                         decimal d = Convert.ToDecimal(v);
