@@ -7,7 +7,8 @@ build stubs/SqlServer/SqlServerStandIn.csproj tests/shareFunction01.Tests.csproj
 start_database
 
 cd "$top/tests/bin/Release/net48"
-runner=$(ls "$HOME"/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+packages=$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 output=$(mktemp)
 status=0
 # Once a test makes an HttpContext, Mono's System.Web swaps in its web configuration for the whole
