@@ -9,7 +9,6 @@ namespace shareFunction01.Tests
     [Collection("Database")]
     public class BulkCopyTests
     {
-        private static readonly string ConnStr = ConfigurationManager.ConnectionStrings["SqlDbConnStr"].ConnectionString;
 
         private static DataSet getDataSet(string tmpSecondTable)
         {

@@ -12,7 +12,6 @@ namespace shareFunction01.Tests
     [Collection("Database")]
     public class DataAccessTests
     {
-        private static readonly string ConnStr = ConfigurationManager.ConnectionStrings["SqlDbConnStr"].ConnectionString;
         private const string InsertApply = "insert into tsbApply (tsbYear, tsbApplyNo, tsbPlanCode) values (@y, @n, @p)";
 
         public class ApplyRow

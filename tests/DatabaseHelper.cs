@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
@@ -11,6 +12,8 @@ namespace shareFunction01.Tests
     /// </summary>
     public static class DatabaseHelper
     {
+        public static readonly string ConnStr = ConfigurationManager.ConnectionStrings["SqlDbConnStr"].ConnectionString;
+
         public static void clearTables(params string[] tmpTables)
         {
             foreach (string tmpTable in tmpTables)

@@ -9,7 +9,6 @@ namespace shareFunction01.Tests
     [Collection("Database")]
     public class PaymentAndSequenceTests
     {
-        private static readonly string ConnStr = ConfigurationManager.ConnectionStrings["SqlDbConnStr"].ConnectionString;
 
         [Fact]
         public void PaymentChecksFindTheRowsThatExist()
