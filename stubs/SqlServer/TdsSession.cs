@@ -2,7 +2,6 @@
 // MariaDB connection behind it. It parses the client's requests, hands the SQL to MariaDB through
 // TsqlRewriter, and writes MariaDB's answers back as TDS tokens. It computes no answers itself.
 using System.Buffers.Binary;
-using System.Numerics;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;

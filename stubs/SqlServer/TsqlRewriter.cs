@@ -32,7 +32,7 @@ public static class TsqlRewriter
     static readonly HashSet<string> TypeNames = new(StringComparer.OrdinalIgnoreCase)
         { "money", "int", "smallint", "tinyint", "bigint", "nvarchar", "varchar", "nchar", "char", "datetime", "date", "decimal", "numeric", "float", "bit" };
     static readonly HashSet<string> StatementStarts = new(StringComparer.OrdinalIgnoreCase)
-        { "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "BEGIN", "END", "ELSE", "CREATE", "DROP", "EXEC", "EXECUTE", "TRUNCATE", "RETURN", "ALTER" };
+        { "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "BEGIN", "END", "ELSE", "CREATE" };
 
     #region tokens
     public static List<Tok> Tokenize(string sql)
@@ -179,8 +179,6 @@ public static class TsqlRewriter
                     if (t.Is("SELECT") && lead != null && lead.Is("INSERT") && !seenSelect) part = seenSelect = true;
                     else if (t.Is("SELECT") && prev != null && (prev.Is("UNION") || prev.Is("ALL"))) part = true;
                     else if (t.Is("SET") && lead != null && lead.Is("UPDATE") && !seenSet) part = seenSet = true;
-                    // The bulk-load metadata batch says SET FMTONLY ON / OFF.
-                    else if (t.Is("SET") && prev != null && prev.Is("FMTONLY")) part = false;
                     if (!part) break;
                 }
             }
