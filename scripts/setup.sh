@@ -4,7 +4,6 @@
 # MariaDB server and the SQL Server stand-in (stubs/SqlServer).
 set -euo pipefail
 top=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
-export MONO_ENV_OPTIONS="${MONO_ENV_OPTIONS:-}"
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 install_packages() {

@@ -41,7 +41,7 @@ public class TdsSession
                 {
                     case 0x12: SendPrelogin(); break;
                     case 0x10: Login(body); break;
-                    case 0x01: RunBatch(new Reader(body, SkipHeaders(body)).Utf16(body.Length - SkipHeaders(body)), null, false); break;
+                    case 0x01: int headers = SkipHeaders(body); RunBatch(Encoding.Unicode.GetString(body, headers, body.Length - headers), null, false); break;
                     case 0x03: RunRpc(body); break;
                     case 0x0E: TransactionRequest(body); break;
                     case 0x07: BulkLoad(body); break;
