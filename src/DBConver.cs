@@ -120,8 +120,8 @@ public static class DBConver
 
         string valStr = (string)value;
         // Expects a three-digit ROC year followed by "/MM/dd", e.g. "113/03/05" becomes
-        // "2024/03/05". A two-digit year would be cut wrongly. A non-string value throws on the
-        // cast.
+        // "2024/03/05"; IsValidDateTime lets nothing else through. A non-string value throws on
+        // the cast.
         int to_year1 = DBConver.ToInt(valStr.Substring(0, 3)) + 1911;
         string strTodate = to_year1 + valStr.Substring(3, 6);
 

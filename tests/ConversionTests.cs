@@ -33,6 +33,9 @@ namespace shareFunction01.Tests
             Assert.Null("113/02/30".ToDate());
             Assert.Null("abc".ToDate());
             Assert.Null("".ToDate());
+            Assert.Null("113/3/5".ToDate());
+            Assert.Null("99/12/31".ToDate());
+            Assert.Null(" 113/03/05".ToDate());
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace MyLibrary
 {
@@ -10,18 +11,13 @@ namespace MyLibrary
         /// </summary>
         public static bool IsValidDateTime(string tmpValue)
         {
-            if (string.IsNullOrWhiteSpace(tmpValue))
-                return false;
-
-            // The ROC year is the part before the first '/', and the month and day must make a
-            // real date once 1911 is added to it, e.g. "113/02/30" is rejected.
-            string[] tmpParts = tmpValue.Trim().Split('/');
-            int tmpYear;
-            if (tmpParts.Length != 3 || !int.TryParse(tmpParts[0], out tmpYear) || tmpYear < 1)
+            // Only what DBConver.ToDate reads passes: the text as it stands, a three-digit ROC year,
+            // "/MM/dd", and a real date once 1911 is added, e.g. "113/02/30" is rejected.
+            if (tmpValue == null || !Regex.IsMatch(tmpValue, @"^[0-9]{3}/[0-9]{2}/[0-9]{2}\z"))
                 return false;
 
             DateTime tmpDate;
-            return DateTime.TryParseExact((tmpYear + 1911) + "/" + tmpParts[1] + "/" + tmpParts[2], "yyyy/M/d",
+            return DateTime.TryParseExact((int.Parse(tmpValue.Substring(0, 3)) + 1911) + tmpValue.Substring(3), "yyyy/MM/dd",
                 CultureInfo.InvariantCulture, DateTimeStyles.None, out tmpDate);
         }
     }
