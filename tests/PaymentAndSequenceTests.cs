@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Data.SqlClient;
+using System.Linq;
 using Xunit;
 using static shareFunction01.Tests.DatabaseHelper;
 
@@ -37,6 +38,20 @@ namespace shareFunction01.Tests
             Assert.False(PaymentChecks.ChekhavePayoffset_ForPrePay(113, 5, 1, 1, 1, 113, 9));
             Assert.Equal(500m, PaymentChecks.GetPayoffsetMoney_ForPrePay(113, 5, 1, 1, 1, 113, 3));
             Assert.Equal(0m, PaymentChecks.GetPayoffsetMoney_ForPrePay(113, 5, 1, 1, 1, 113, 9));
+        }
+
+        [Fact]
+        public void SystemNumbersStayDistinctForCallersAtOnce()
+        {
+            clearTables("tsbSystemNo");
+            Assert.Equal(1, SequenceNumbers.getSystemNo(113, ConnStr, "tsbSystemNo", "tsbYear", "tsbNo"));
+            var tmpNumbers = new System.Collections.Concurrent.ConcurrentBag<int>();
+            System.Threading.Tasks.Parallel.For(0, 6, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 6 }, i =>
+            {
+                for (int j = 0; j < 10; j++)
+                    tmpNumbers.Add(SequenceNumbers.getSystemNo(113, ConnStr, "tsbSystemNo", "tsbYear", "tsbNo"));
+            });
+            Assert.Equal(Enumerable.Range(2, 60), tmpNumbers.OrderBy(x => x));
         }
 
         [Fact]

@@ -38,25 +38,28 @@ namespace ToolsFun
         public static object GetDbTableYearInc(string tmpTableName, string tmpYearField, int tmpYear, string tmpNoField, int tmpInc,
             bool tmpPeekOnly, ref SqlConnection tmpConn, ref SqlTransaction tmpTran)
         {
-            string tmpWhere = " FROM [" + tmpTableName + "] WHERE [" + tmpYearField + "] = @Year";
-            SqlCommand tmpCmd = new SqlCommand("SELECT [" + tmpNoField + "]" + tmpWhere, tmpConn, tmpTran);
+            string tmpSelect = "SELECT [" + tmpNoField + "] FROM [" + tmpTableName + "] WHERE [" + tmpYearField + "] = @Year";
+            SqlCommand tmpCmd = new SqlCommand(tmpSelect, tmpConn, tmpTran);
             tmpCmd.Parameters.AddWithValue("@Year", tmpYear);
             tmpCmd.Parameters.AddWithValue("@Inc", tmpInc);
-            object tmpCurrent = tmpCmd.ExecuteScalar();
-
-            int tmpNext = (tmpCurrent == null || tmpCurrent == DBNull.Value ? 0 : Convert.ToInt32(tmpCurrent)) + tmpInc;
             if (tmpPeekOnly)
-                return tmpNext;
+            {
+                object tmpCurrent = tmpCmd.ExecuteScalar();
+                return (tmpCurrent == null || tmpCurrent == DBNull.Value ? 0 : Convert.ToInt32(tmpCurrent)) + tmpInc;
+            }
 
-            // The row is updated inside the caller's transaction, so a rollback gives the number
-            // back.
-            if (tmpCurrent == null)
+            // The row is incremented first and then read back inside the caller's transaction:
+            // its row lock keeps other callers waiting until this one ends, and a rollback gives
+            // the number back.
+            tmpCmd.CommandText = "UPDATE [" + tmpTableName + "] SET [" + tmpNoField + "] = ISNULL([" + tmpNoField + "], 0) + @Inc WHERE [" + tmpYearField + "] = @Year";
+            if (tmpCmd.ExecuteNonQuery() == 0)
+            {
                 tmpCmd.CommandText = "INSERT INTO [" + tmpTableName + "] ([" + tmpYearField + "], [" + tmpNoField + "]) VALUES (@Year, @Inc)";
-            else
-                tmpCmd.CommandText = "UPDATE [" + tmpTableName + "] SET [" + tmpNoField + "] = ISNULL([" + tmpNoField + "], 0) + @Inc WHERE [" + tmpYearField + "] = @Year";
-            tmpCmd.ExecuteNonQuery();
+                tmpCmd.ExecuteNonQuery();
+            }
 
-            return tmpNext;
+            tmpCmd.CommandText = tmpSelect;
+            return Convert.ToInt32(tmpCmd.ExecuteScalar());
         }
         #endregion
     }
