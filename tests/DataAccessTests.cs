@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
@@ -49,11 +50,11 @@ namespace shareFunction01.Tests
                 tmpTran.Rollback();
             }
 
-            List<ApplyRow> tmpRows = tmpDb.getDataList<ApplyRow>("select * from tsbApply where tsbYear = @y order by tsbApplyNo", null, null,
-                new List<SqlParameter> { new SqlParameter("@y", 113) }).ToList();
+            List<ApplyRow> tmpRows = tmpDb.getDataList<ApplyRow>("select * from tsbApply where tsbYear = @y and @p is null order by tsbApplyNo", null, null,
+                new List<SqlParameter> { new SqlParameter("@y", 113), new SqlParameter("@p", DBNull.Value) }).ToList();
             Assert.Equal(new[] { 1, 2, 3, 4 }, tmpRows.Select(x => x.tsbApplyNo));
             Assert.Null(tmpRows[1].tsbPlanCode);
-            Assert.Equal("P03", tmpDb.getDataList<ApplyRow>("select * from tsbApply where tsbApplyNo = @n", ConnStr, new List<SqlParameter> { new SqlParameter("@n", 3) }).Single().tsbPlanCode);
+            Assert.Equal("P03", tmpDb.getDataList<ApplyRow>("select * from tsbApply where tsbApplyNo = @n and @p is null", ConnStr, new List<SqlParameter> { new SqlParameter("@n", 3), new SqlParameter("@p", DBNull.Value) }).Single().tsbPlanCode);
             Assert.Equal(4, tmpDb.getDT("select * from tsbApply").Rows.Count);
             Assert.Null(tmpDb.getDT("  "));
 

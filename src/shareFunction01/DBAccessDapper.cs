@@ -369,17 +369,16 @@ string tmpSQL
         {
           foreach (SqlParameter item in tmpParameters)
           {
-            // 只需要替use null的參數加上DBNull.Value
-            // BUG有時候null參數看起來是DBNull.Value有時候看起來是null，所有全部都加上DBNull.Value
+            // 只需要替use null的參數加上null，Dapper會送出NULL(Dapper不收DBNull.Value)
+            // 有時候null參數看起來是DBNull.Value有時候看起來是null，所有全部都加上null
             if (item.Value == DBNull.Value)
             {
-              // Here null parameters are bound as DBNull.Value explicitly. This path does not
-              // write to the log.
-              parameters.Add(item.ParameterName, DBNull.Value);
+              // This path does not write to the log.
+              parameters.Add(item.ParameterName, null);
             }
             else if (item.Value == null)
             {
-              parameters.Add(item.ParameterName, DBNull.Value);
+              parameters.Add(item.ParameterName, null);
             }
             else
               parameters.Add(item.ParameterName, item.Value, item.DbType);
@@ -427,15 +426,15 @@ string tmpSQL
         {
           foreach (SqlParameter item in tmpParameters)
           {
-            // 只需要替use null的參數加上DBNull.Value
-            // BUG有時候null參數看起來是DBNull.Value有時候看起來是null，所有全部都加上DBNull.Value
+            // 只需要替use null的參數加上null，Dapper會送出NULL(Dapper不收DBNull.Value)
+            // 有時候null參數看起來是DBNull.Value有時候看起來是null，所有全部都加上null
             if (item.Value == DBNull.Value)
             {
-              parameters.Add(item.ParameterName, DBNull.Value);
+              parameters.Add(item.ParameterName, null);
             }
             else if (item.Value == null)
             {
-              parameters.Add(item.ParameterName, DBNull.Value);
+              parameters.Add(item.ParameterName, null);
             }
             else
               parameters.Add(item.ParameterName, item.Value, item.DbType);
