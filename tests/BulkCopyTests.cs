@@ -27,7 +27,7 @@ namespace shareFunction01.Tests
             tmpPrePay.Columns.Add("tsbPrePayYear", typeof(int));
             tmpPrePay.Columns.Add("tsbPrePayNo", typeof(int));
             tmpPrePay.Columns.Add("tsbMarkDate", typeof(DateTime));
-            tmpPrePay.Rows.Add(113, 1, 1, 113, 1, new DateTime(2024, 3, 5, 8, 30, 0));
+            tmpPrePay.Rows.Add(113, 1, 1, 113, 1, new DateTime(2024, 3, 5, 8, 30, 0, 250));
 
             DataSet tmpSet = new DataSet();
             tmpSet.Tables.Add(tmpApply);
@@ -45,7 +45,7 @@ namespace shareFunction01.Tests
             Assert.Equal("計畫一 1234.5000", string.Join(" ", tmpApply.Rows[0].ItemArray));
             Assert.Equal(DBNull.Value, tmpApply.Rows[1]["tsbPlanCode"]);
             Assert.Equal(DBNull.Value, tmpApply.Rows[1]["tsbMoney"]);
-            Assert.Equal(new DateTime(2024, 3, 5, 8, 30, 0), getRows("select tsbMarkDate from tsbPrePay").Rows[0][0]);
+            Assert.Equal(new DateTime(2024, 3, 5, 8, 30, 0, 250), getRows("select tsbMarkDate from tsbPrePay").Rows[0][0]);
         }
 
         [Fact]

@@ -292,6 +292,8 @@ public static class TsqlRewriter
                 toks.Add(new Tok(TokKind.Quoted, t.Text));
             else if (t.Is("money") && !(prev != null && prev.Is("AS")))
                 toks.AddRange(Tokenize("DECIMAL(19,4)"));
+            else if (t.Is("datetime") && !(prev != null && prev.Is("AS")))
+                toks.AddRange(Tokenize("DATETIME(3)")); // keeps milliseconds, as SQL Server's datetime does
             else if (t.Is("ISNULL") && i + 1 < input.Count && input[i + 1].IsP("("))
                 toks.Add(new Tok(TokKind.Word, "IFNULL"));
             else if (t.Kind == TokKind.SysVar && t.Text.Equals("@@trancount", StringComparison.OrdinalIgnoreCase))
@@ -347,7 +349,7 @@ public static class TsqlRewriter
                     : Tokenize("CAST(").Concat(expr).Concat(Tokenize(" AS CHAR)")).ToList();
             else
             {
-                string target = typeName switch { "INT" or "SMALLINT" or "BIGINT" or "TINYINT" => "SIGNED", "DATETIME" => "DATETIME", "DATE" => "DATE", _ => Join(type) };
+                string target = typeName switch { "INT" or "SMALLINT" or "BIGINT" or "TINYINT" => "SIGNED", "DATETIME" => "DATETIME(3)", "DATE" => "DATE", _ => Join(type) };
                 repl = Tokenize("CAST(").Concat(expr).Concat(Tokenize(" AS ")).Concat(Tokenize(target)).Concat(Tokenize(")")).ToList();
             }
             toks = toks.Take(i).Concat(repl).Concat(toks.Skip(close + 1)).ToList();
