@@ -41,18 +41,25 @@ namespace shareFunction01.Tests
             Assert.Equal("7203 7203 7201 7201 7201 7201 7201 7201 7201", getCodes());
             SequenceNumbers.Update_OutlayCode_ForPay("7204", 113, 1, 1, 1, 2, 1);
             Assert.Equal("7204 7203 7204 7204 7201 7201 7201 7201 7201", getCodes());
+            getRows("update tsbPayOffset set tsbOutlayCode = NULL");
             SequenceNumbers.Update_OutlayCode("7205", 113, 1, 1, 1, 2);
             Assert.Equal("7205 7205 7205 7205 7201 7201 7201 7201 7201", getCodes());
             BudgetSqlCommands.Update_OutlayCode("7206", 113, 1, 1, 1, 2);
             Assert.Equal("7206 7206 7206 7206 7206 7201 7201 7201 7201", getCodes());
+            putRow("actPayVisa", new { acmYear = 113, acmNo = 1, acpPayYear = 113, acpPayNo = 21, acvNo = 1, acmNo1 = 2, acvNo1 = 1, acmNo2 = 2, acvNo2 = 1, acvSubNo = 1, acvOutlayCode = "7201" });
+            putRow("actPayVisa1", new { acmYear = 113, acmNo = 1, acpPayYear = 113, acpPayNo = 12, acvNo = 1, acmNo1 = 2, acvNo1 = 1, acmNo2 = 2, acvNo2 = 1, acvSubNo = 1, acvSubNo1 = 1, acvOutlayCode = "7201" });
             SequenceNumbers.Update_OutlayCode_NoTrigger("7207", 113, 1, 1, 1, 2);
             Assert.Equal("7207 7207 7207 7207 7206 7207 7207 7207 7207", getCodes());
+            Assert.Equal("7207 7207 7207 7207", string.Join(" ", getRows("select acvOutlayCode from actPayVisa union all select acvOutlayCode from actPayVisa1").Rows.Cast<DataRow>().Select(r => r[0])));
+
+            putRow("tsbPrePayDtl", new { tsbYear = 113, tsbApplyNo = 1, tsbDecideNo = 1, tsbPrePayYear = 113, tsbPrePayNo = 2, tsbApplySeq = 1, tsbDecideSeq = 2, tsbOutlayCode = "7201" });
 
             SequenceNumbers.Update_tsbPayeeNo("V01", "2", "Vendor", 113, 1, 1, 1, 2);
             DataRow tmpDecide = getRows("select * from tsbDecideDtl").Rows[0];
             Assert.Equal("V01 2 Vendor", tmpDecide["tsbPayeeNo"] + " " + tmpDecide["tsbPayeeKind"] + " " + tmpDecide["tsbPayeeName"]);
             foreach (string tmpTable in new[] { "tsbPrePayDtl", "tsbPayDtl", "tsbPayOffset" })
-                Assert.Equal("Vendor", getRows("select tsbPayeeName from " + tmpTable).Rows[0][0]);
+                Assert.All(getRows("select tsbPayeeName from " + tmpTable).Rows.Cast<DataRow>(), r => Assert.Equal("Vendor", r[0]));
+            Assert.Equal(2, getRows("select * from tsbPrePayDtl").Rows.Count);
         }
 
         [Fact]
@@ -99,6 +106,10 @@ namespace shareFunction01.Tests
             Assert.Equal(1, getRows("select * from actPayVisa").Rows.Count);
             BudgetSqlCommands.Delete_AP_APV(113, 1, 1, 1, 2, 113, null);
             Assert.Equal(1, getRows("select * from actPay").Rows.Count);
+
+            // Another detail on pay number 21: the header takes its cash, as a new header does.
+            BudgetSqlCommands.Add_AP_APV(new PayDetailDto { tsbYear = 113, tsbApplyNo = 1, tsbDecideNo = 1, tsbPayYear = 113, tsbPayNo = 1, tsbApplySeq = 2, tsbDecideSeq = 3, tsbMoney = 400m, tsbCash = 250m, tsbPayNoMapping = 21 });
+            Assert.Equal(250m, getRows("select acpMoney from actPay").Rows[0][0]);
         }
 
         [Fact]
@@ -108,12 +119,12 @@ namespace shareFunction01.Tests
             putRow("tsbPrePayDtl", new { tsbYear = 113, tsbApplyNo = 5, tsbDecideNo = 1, tsbPrePayYear = 113, tsbPrePayNo = 1, tsbApplySeq = 1, tsbDecideSeq = 1, tsbPayNoMapping = 11 });
             putRow("tsbPayDtl", new { tsbYear = 113, tsbApplyNo = 5, tsbDecideNo = 1, tsbPayYear = 113, tsbPayNo = 1, tsbApplySeq = 1, tsbDecideSeq = 1, tsbPayNoMapping = 21, tsbOutlayCode = "7201" });
             putRow("tsbPay", new { tsbYear = 113, tsbApplyNo = 5, tsbDecideNo = 1, tsbPayYear = 113, tsbPayNo = 1, tsbMemo = "pay" });
-            foreach (var tmpOffset in new[] { new { tsbApplyNo = 5, tsbPreMoney = 300m }, new { tsbApplyNo = 6, tsbPreMoney = 200m } })
+            foreach (var tmpOffset in new[] { new { tsbApplyNo = 6, tsbPreMoney = 200m }, new { tsbApplyNo = 5, tsbPreMoney = 300m } })
             {
                 putRow("tsbPayOffset", new { tsbYear = 113, tsbApplyNo = tmpOffset.tsbApplyNo, tsbDecideNo = 1, tsbPayYear = 113, tsbPayNo = 1, tsbApplySeq = 1, tsbDecideSeq = 1, tsbEstimateNo = 0, tsbApplyNoEst = 0, tsbApplySeqEst = 0, tsbDecideSeqEst = 0, tsbPrePayNo = 1, tsbPrePayYear = 113, tsbApplyNoPre = 5, tsbApplySeqPre = 1, tsbDecideSeqPre = 1, tsbPreMoney = tmpOffset.tsbPreMoney });
                 BudgetSqlCommands.Add_AP1_APV1(new tsbPayOffsetDTO { tsbYear = 113, tsbApplyNo = tmpOffset.tsbApplyNo, tsbDecideNo = 1, tsbPayYear = 113, tsbPayNo = 1, tsbApplySeq = 1, tsbDecideSeq = 1, tsbPrePayNo = 1, tsbPrePayYear = 113, tsbApplyNoPre = 5, tsbApplySeqPre = 1, tsbDecideSeqPre = 1 });
             }
-            Assert.Equal("11 21 500.0000", string.Join(" ", getRows("select acpPayNo, acpPayNo1, acpMoney from actPay1").Rows[0].ItemArray));
+            Assert.Equal("5 11 21 500.0000", string.Join(" ", getRows("select acmNo, acpPayNo, acpPayNo1, acpMoney from actPay1").Rows[0].ItemArray));
             Assert.Equal("1 5", string.Join(" ", getRows("select acvSubNo1 from actPayVisa1 order by acvSubNo1").Rows.Cast<DataRow>().Select(r => r[0])));
 
             BudgetSqlCommands.Delete_AP1_APV1(113, 6, 5, 1, 113, 1, 1, 1, 1, 113);

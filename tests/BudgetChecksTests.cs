@@ -41,6 +41,11 @@ namespace shareFunction01.Tests
             Assert.False(tmpResult.IsPass);
             Assert.Equal(-100m, tmpResult.chkMoneyData.DifferenceMoney51);
             Assert.Equal(400m, tmpResult.chkMoneyData.DifferenceMoneyAll);
+
+            putBudgetAndApplies();
+            putRow("bgtBudget", new { bgtYear = 113, bgtPlanCode = "P01", bgtOutlayCode = "28Y", bgtMoney = 100m });
+            putRow("tsbApplyDtl", new { tsbYear = 113, tsbApplyNo = 1, tsbApplySeq = 2, tsbPlanCode = "P01", tsbOutlayCode = "28Y01", tsbMoney = 150m });
+            Assert.False(BudgetApplyChecker.checkAppaly(113, "P01").IsPass);
         }
 
         /// <summary>An application of 1,000 in two details, decided, half prepaid and paid in part.</summary>
@@ -63,6 +68,10 @@ namespace shareFunction01.Tests
         public void FeeApplicationPassesWhenEveryLevelAddsUp()
         {
             putApplication(400m, 500m);
+            putRow("tsbPrePay", new { tsbYear = 113, tsbApplyNo = 1, tsbDecideNo = 1, tsbPrePayYear = 112, tsbPrePayNo = 1, tsbMoney = 100m });
+            putRow("tsbPrePayDtl", new { tsbYear = 113, tsbApplyNo = 1, tsbDecideNo = 1, tsbPrePayYear = 112, tsbPrePayNo = 1, tsbApplySeq = 2, tsbDecideSeq = 2, tsbOutlayCode = "5101", tsbMoney = 100m });
+            putRow("tsbPay", new { tsbYear = 113, tsbApplyNo = 1, tsbDecideNo = 1, tsbPayYear = 112, tsbPayNo = 1, tsbMoney = 100m });
+            putRow("tsbPayDtl", new { tsbYear = 113, tsbApplyNo = 1, tsbDecideNo = 1, tsbPayYear = 112, tsbPayNo = 1, tsbApplySeq = 2, tsbDecideSeq = 2, tsbOutlayCode = "5101", tsbMoney = 100m, tsbCash = 100m });
             Assert.Equal("", FeeApplyChecks.ChekALL(113, 1));
             Assert.Equal("", FeeApplyChecks.ChekALL(113, 99));
         }
@@ -92,6 +101,11 @@ namespace shareFunction01.Tests
             Assert.Equal("明細號【1】之預撥尚未沖抵完畢", FeeApplyChecks.CheckTsbFinalKind(113, 1, 1, 1, 1));
 
             putRow("tsbPayOffset", new { tsbYear = 113, tsbApplyNo = 1, tsbDecideNo = 1, tsbApplyNoPre = 1, tsbApplySeqPre = 1, tsbDecideSeqPre = 1, tsbPreMoney = 130m });
+            putRow("tsbPayOffset", new { tsbYear = 113, tsbApplyNo = 1, tsbDecideNo = 2, tsbApplyNoPre = 1, tsbApplySeqPre = 1, tsbDecideSeqPre = 1, tsbPreMoney = 500m });
+            putRow("tsbReceipt", new { tsbYear = 113, tsbApplyNo = 1, tsbApplySeq = 1, tsbDecideNo = 2, tsbDecideSeq = 1, tsbPrePayYear = 113, tsbReceiveMoney = 500m });
+            Assert.Equal("明細號【1】之預撥尚未沖抵完畢", FeeApplyChecks.CheckTsbFinalKind(113, 1, 1, 1, 1));
+
+            putRow("tsbPayOffset", new { tsbYear = 113, tsbApplyNo = 1, tsbDecideNo = 1, tsbApplyNoPre = 1, tsbApplySeqPre = 1, tsbDecideSeqPre = 1, tsbPreMoney = 20m });
             Assert.Equal("", FeeApplyChecks.CheckTsbFinalKind(113, 1, 1, 1, 1));
         }
     }

@@ -285,6 +285,7 @@ GROUP BY
                 && sumDifferenceMoney232 >= 0
                 && sumDifferenceMoney1 >= 0
                 && sumDifferenceMoney291 >= 0
+                && sumDifferenceMoney28Y >= 0
                 )
             {
 

@@ -870,8 +870,8 @@ INSERT INTO dbo.actPayVisa (acmYear
             #region 主檔新增(單筆新增)
             // Same insert-or-update as the prepay version, but keyed by @tsbPayYear. The header
             // amount is @tsbCash, the cash paid on the detail, not Pay.tsbMoney. An existing
-            // header keeps its other columns, and only acpMoney is set to @tsbMoney. The
-            // new-header branch uses @tsbCash.
+            // header keeps its other columns, and only acpMoney is set to @tsbCash, as a new
+            // header gets.
             sql += @"
 ----[2]判斷主檔是否存在，不在才新增不然就更新轉正金額 
 DECLARE @tmpHaveactPay int;
@@ -891,7 +891,7 @@ BEGIN
 
   ------修改主檔 
   UPDATE dbo.actpay
-  SET acpmoney = @tsbMoney
+  SET acpmoney = @tsbCash
   WHERE acmyear = @tsbYear
   AND acmno = @tsbApplyNo
   AND acppayyear = @tsbPayYear
@@ -1509,7 +1509,7 @@ acmYear
 SELECT   top 1
 
 A.tsbYear
-,A.tsbApplyNo
+,A.tsbApplyNoPre
 ,A.tsbPrePayYear
 ,@acpPayNo                            -- (i.tsbPrePayNo   +10000)  --預撥從10000開始
 ,@acpPayNo1                            --(i.tsbPayNo      +20000)  --核銷從20000開始

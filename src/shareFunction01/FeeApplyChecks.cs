@@ -443,13 +443,14 @@ A.tsbYear =@tsbYear and A.tsbApplyNo=@tsbApplyNo ";
             }
 
 
-            // Matches details to their header by PrePayNo alone. Headers that share a PrePayNo
-            // under another year or approval number therefore have their details pooled into this
-            // sum.
+            // Matches details to their header by the header's approval number, advance year and
+            // advance number, so headers that share a PrePayNo keep their details apart.
             foreach (var tmpinfo in lotsbPrePayDtl)
             {
                 decimal PrePayMoney = DBConver.ToDecimal(tmpinfo.Money);
-                decimal PrePayDtlMoney = DBConver.ToDecimal(lotsbPrePayDtl1.Where(x => x.PtsbPrePayNo == tmpinfo.PtsbPrePayNo).Sum(x => x.Money));
+                decimal PrePayDtlMoney = DBConver.ToDecimal(lotsbPrePayDtl1.Where(x => x.PtsbPrePayNo == tmpinfo.PtsbPrePayNo
+                                                                                     && x.PtsbPrePayYear == tmpinfo.PtsbPrePayYear
+                                                                                     && x.PtsbDecideNo == tmpinfo.PtsbDecideNo).Sum(x => x.Money));
 
                 if (PrePayMoney != PrePayDtlMoney)
                 {
@@ -583,8 +584,11 @@ A.tsbYear =@tsbYear and A.tsbApplyNo=@tsbApplyNo ";
             foreach (var tmpinfo in lotsbPayDtl)
             {
                 decimal PayMoney = DBConver.ToDecimal(tmpinfo.Money);
-                // As with advances, settlement details are matched to their header by PayNo alone.
-                decimal PayDtlMoney = DBConver.ToDecimal(lotsbPayDtl1.Where(x => x.CtsbPayNo == tmpinfo.CtsbPayNo).Sum(x => x.Money));
+                // As with advances, settlement details are matched to their header by approval
+                // number, settlement year and PayNo.
+                decimal PayDtlMoney = DBConver.ToDecimal(lotsbPayDtl1.Where(x => x.CtsbPayNo == tmpinfo.CtsbPayNo
+                                                                              && x.CtsbPayYear == tmpinfo.CtsbPayYear
+                                                                              && x.CtsbDecideNo == tmpinfo.CtsbDecideNo).Sum(x => x.Money));
 
                 if (PayMoney != PayDtlMoney)
                 {
@@ -597,8 +601,8 @@ A.tsbYear =@tsbYear and A.tsbApplyNo=@tsbApplyNo ";
             foreach (var tmpinfo in lotsbPayDtl1)
             {
                 // Sums every settlement of this approval detail across all settlement numbers. A
-                // detail that appears on several settlements therefore repeats the same block once
-                // per settlement row.
+                // detail that appears on several settlements therefore gives the same block for
+                // each settlement row.
                 decimal DecideDtlMoney = DBConver.ToDecimal(lotsbDecideDtl1.Where(x => x.BDtsbApplySeq == tmpinfo.CDtsbApplySeq
                                                                                     && x.BDtsbDecideSeq == tmpinfo.CDtsbDecideSeq).Sum(x => x.Money));
                 decimal PayDtlMoney = DBConver.ToDecimal(lotsbPayDtl1.Where(x => x.CDtsbApplySeq == tmpinfo.CDtsbApplySeq
@@ -606,14 +610,18 @@ A.tsbYear =@tsbYear and A.tsbApplyNo=@tsbApplyNo ";
 
                 if (DecideDtlMoney - PayDtlMoney < 0)
                 {
-                    resultMsg += "---------------------------------------------------------------------------" + Environment.NewLine;
-                    resultMsg += "【核銷檢查】：可用餘額 = 核定明細金額 - 已核銷金額" + Environment.NewLine;
-                    resultMsg += "　核定明細號：【" + tmpinfo.CDtsbDecideSeq + "】" + Environment.NewLine;
-                    resultMsg += "核定明細金額：" + DBConver.ToMoney(DecideDtlMoney) + " 元。" + Environment.NewLine;
-                    resultMsg += "　已核銷金額：" + DBConver.ToMoney(PayDtlMoney) + " 元。" + Environment.NewLine;
-                    resultMsg += "　　可用餘額：" + DBConver.ToMoney(DecideDtlMoney - PayDtlMoney) + " 元。" + Environment.NewLine;
-                    resultMsg += "【檢查結果】：請減少核銷金額或提高核定金額。" + Environment.NewLine;
-                    resultMsg += "---------------------------------------------------------------------------" + Environment.NewLine;
+                    string tmpErrorMsg = "---------------------------------------------------------------------------" + Environment.NewLine;
+                    tmpErrorMsg += "【核銷檢查】：可用餘額 = 核定明細金額 - 已核銷金額" + Environment.NewLine;
+                    tmpErrorMsg += "　核定明細號：【" + tmpinfo.CDtsbDecideSeq + "】" + Environment.NewLine;
+                    tmpErrorMsg += "核定明細金額：" + DBConver.ToMoney(DecideDtlMoney) + " 元。" + Environment.NewLine;
+                    tmpErrorMsg += "　已核銷金額：" + DBConver.ToMoney(PayDtlMoney) + " 元。" + Environment.NewLine;
+                    tmpErrorMsg += "　　可用餘額：" + DBConver.ToMoney(DecideDtlMoney - PayDtlMoney) + " 元。" + Environment.NewLine;
+                    tmpErrorMsg += "【檢查結果】：請減少核銷金額或提高核定金額。" + Environment.NewLine;
+                    tmpErrorMsg += "---------------------------------------------------------------------------" + Environment.NewLine;
+                    // Every settlement row of the same approval detail gives the same block, so it
+                    // is shown once.
+                    if (!resultMsg.Contains(tmpErrorMsg))
+                        resultMsg += tmpErrorMsg;
                 }
 
 
@@ -837,7 +845,7 @@ select
 from tsbPayOffset WHERE
 tsbYear=@tsbYear 
 and ISNULL(tsbApplyNoPre, tsbApplyNo)=@tsbApplyNo  
---and ISNULL(tsbDecideNoPre,tsbDecideNo)=@tsbDecideNo
+and ISNULL(tsbDecideNoPre,tsbDecideNo)=@tsbDecideNo
 and ISNULL(tsbApplySeqPre,tsbapplyseq)=@tsbapplyseq  
 and ISNULL(tsbDecideSeqPre,tsbDecideSeq) =@tsbDecideSeq
 )
@@ -856,8 +864,10 @@ tsbYear=@tsbYear
 --AND tsbPrePayYear =105
 and  tsbApplyNo=@tsbApplyNo  
 --and ISNULL(tsbDecideNoPre,tsbDecideNo)=1
+and tsbDecideNo=@tsbDecideNo
 and tsbapplyseq=@tsbapplyseq 
 and tsbDecideSeq =@tsbDecideSeq
+and tsbPrePayYear IS NOT NULL   --只算預撥的繳回
 --and tsbPrepayNo 
 --and tsbPayYear
 --and tsbPayNo

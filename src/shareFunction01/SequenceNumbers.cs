@@ -493,8 +493,7 @@ AND tsbDecideSeq=@tsbDecideSeq
             {//WI21040 大量選課增加用途別移到 tsbDecideDtl
                 // Unlike the TOP(1) variants, this changes every matching row below the decision,
                 // across all years and all prepay and pay numbers. The != filter skips rows that
-                // already hold the code, but it also skips rows whose code is NULL, since NULL !=
-                // x is never true.
+                // already hold the code; rows whose code is NULL are updated too.
                 sqlString = sqlString +
 @"
    UPDATE   tsbDecideDtl 
@@ -508,7 +507,7 @@ AND tsbApplyNo=@tsbApplyNo
 AND tsbApplySeq=@tsbApplySeq
 AND tsbDecideNo=@tsbDecideNo
 AND tsbDecideSeq=@tsbDecideSeq
-AND tsbOutlayCode!=@tsbOutlayCode --2017.01.04 新增 如果用途別一樣就不更新 加快速率
+AND (tsbOutlayCode!=@tsbOutlayCode OR tsbOutlayCode IS NULL) --2017.01.04 新增 如果用途別一樣就不更新 加快速率
 ;";
             }
 
@@ -526,7 +525,7 @@ AND tsbDecideNo=@tsbDecideNo
 AND tsbDecideSeq=@tsbDecideSeq 
 --AND tsbPrePayYear= @tsbYear       -- @tsbPrePayYear 保留結轉資料用途別不應修改，因此限定條件為tsbYear年
 --AND tsbPrePayNo=@tsbPrePayNo  --不須指定預撥號 因為核定用途別改了 下面所有預撥都要改
-AND tsbOutlayCode!=@tsbOutlayCode --2017.01.04 新增 如果用途別一樣就不更新 加快速率
+AND (tsbOutlayCode!=@tsbOutlayCode OR tsbOutlayCode IS NULL) --2017.01.04 新增 如果用途別一樣就不更新 加快速率
 ;";
 
 
@@ -547,7 +546,7 @@ AND tsbDecideNo=@tsbDecideNo
 AND tsbDecideSeq=@tsbDecideSeq 
 --AND tsbPayYear=  @tsbYear          --@tsPayYear  保留結轉資料用途別不應修改，因此限定條件為tsbYear年
 --AND tsbPayNo=@tsbPayNo        --不須指定核銷號 因為核定用途別改了 下面所有核銷都要改
-AND tsbOutlayCode!=@tsbOutlayCode --2017.01.04 新增 如果用途別一樣就不更新 加快速率
+AND (tsbOutlayCode!=@tsbOutlayCode OR tsbOutlayCode IS NULL) --2017.01.04 新增 如果用途別一樣就不更新 加快速率
 ;";
 
 
@@ -567,7 +566,7 @@ AND tsbDecideSeq=@tsbDecideSeq
 --AND tsbEstimateNo=@tsbEstimateNo 
 --AND tsbPrePayNo=@tsbPrePayNo
 --AND tsbPrePayYear=@tsbPrePayYear 
-AND tsbOutlayCode!=@tsbOutlayCode   --2017.01.04 新增 如果用途別一樣就不更新 加快速率
+AND (tsbOutlayCode!=@tsbOutlayCode OR tsbOutlayCode IS NULL)   --2017.01.04 新增 如果用途別一樣就不更新 加快速率
 
 ;";
 
@@ -704,11 +703,11 @@ where    1 =1
            AND  dbo.actVisa1.acmNo1=  @tsbDecideSeq
            AND  dbo.actVisa1.acvNo1=  1;";
 
-                // This statement is identical to the next actPayVisa update. With TOP(1) and no
-                // pay number filter, each run changes one matching row, so at most two
-                // current-year rows under this key get the new code.
+                // This statement is identical to the next actPayVisa update. With no pay number
+                // filter, every current-year row under this key, prepay and pay alike, gets the
+                // new code.
                 sqlString = sqlString + @"
-   UPDATE TOP(1)  actPayVisa 
+   UPDATE   actPayVisa 
 SET 
    acvOutlayCode=@tsbOutlayCode
 where   1 = 1
@@ -734,7 +733,7 @@ where   1 = 1
 ;";
 
                 sqlString = sqlString + @"
-   UPDATE TOP(1)  actPayVisa 
+   UPDATE   actPayVisa 
 SET 
    acvOutlayCode=@tsbOutlayCode
 
@@ -791,7 +790,7 @@ declare @acpPayNo1U int= (
 
 
 
-   UPDATE TOP(1)  actPayVisa1 
+   UPDATE   actPayVisa1 
 SET 
    acvOutlayCode=@tsbOutlayCode
 
@@ -874,10 +873,10 @@ AND tsbDecideSeq=@tsbDecideSeq
 ;";
             }
 
-            // TOP(1) with no year or number filter means only one arbitrary matching prepay row is
-            // updated, even when the decision has several prepayments.
+            // With no year or number filter, every prepay, pay and offset row under the decision
+            // gets the new payee.
             sqlString = sqlString + @"
-   UPDATE TOP(1)  tsbPrePayDtl 
+   UPDATE   tsbPrePayDtl 
 SET 
    tsbPayeeNo=@tsbPayeeNo ,
    tsbPayeeName=@tsbPayeeName
@@ -896,7 +895,7 @@ AND tsbDecideSeq=@tsbDecideSeq
 
 
             sqlString = sqlString + @"
-   UPDATE TOP(1)  tsbPayDtl 
+   UPDATE   tsbPayDtl 
 SET 
    tsbPayeeNo=@tsbPayeeNo ,
    tsbPayeeName=@tsbPayeeName
@@ -914,7 +913,7 @@ AND tsbDecideSeq=@tsbDecideSeq
 
 
             sqlString = sqlString + @"
-   UPDATE TOP(1)  tsbPayOffset 
+   UPDATE   tsbPayOffset 
 SET 
    tsbPayeeNo=@tsbPayeeNo ,
    tsbPayeeName=@tsbPayeeName
