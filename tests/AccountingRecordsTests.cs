@@ -44,15 +44,15 @@ namespace shareFunction01.Tests
             getRows("update tsbPayOffset set tsbOutlayCode = NULL");
             SequenceNumbers.Update_OutlayCode("7205", 113, 1, 1, 1, 2);
             Assert.Equal("7205 7205 7205 7205 7201 7201 7201 7201 7201", getCodes());
+            putRow("tsbPrePayDtl", new { tsbYear = 113, tsbApplyNo = 1, tsbDecideNo = 1, tsbPrePayYear = 113, tsbPrePayNo = 2, tsbApplySeq = 1, tsbDecideSeq = 2, tsbOutlayCode = "7201" });
             BudgetSqlCommands.Update_OutlayCode("7206", 113, 1, 1, 1, 2);
             Assert.Equal("7206 7206 7206 7206 7206 7201 7201 7201 7201", getCodes());
+            Assert.Equal("7206 7206", string.Join(" ", getRows("select tsbOutlayCode from tsbPrePayDtl").Rows.Cast<DataRow>().Select(r => r[0])));
             putRow("actPayVisa", new { acmYear = 113, acmNo = 1, acpPayYear = 113, acpPayNo = 21, acvNo = 1, acmNo1 = 2, acvNo1 = 1, acmNo2 = 2, acvNo2 = 1, acvSubNo = 1, acvOutlayCode = "7201" });
             putRow("actPayVisa1", new { acmYear = 113, acmNo = 1, acpPayYear = 113, acpPayNo = 12, acvNo = 1, acmNo1 = 2, acvNo1 = 1, acmNo2 = 2, acvNo2 = 1, acvSubNo = 1, acvSubNo1 = 1, acvOutlayCode = "7201" });
             SequenceNumbers.Update_OutlayCode_NoTrigger("7207", 113, 1, 1, 1, 2);
             Assert.Equal("7207 7207 7207 7207 7206 7207 7207 7207 7207", getCodes());
             Assert.Equal("7207 7207 7207 7207", string.Join(" ", getRows("select acvOutlayCode from actPayVisa union all select acvOutlayCode from actPayVisa1").Rows.Cast<DataRow>().Select(r => r[0])));
-
-            putRow("tsbPrePayDtl", new { tsbYear = 113, tsbApplyNo = 1, tsbDecideNo = 1, tsbPrePayYear = 113, tsbPrePayNo = 2, tsbApplySeq = 1, tsbDecideSeq = 2, tsbOutlayCode = "7201" });
 
             SequenceNumbers.Update_tsbPayeeNo("V01", "2", "Vendor", 113, 1, 1, 1, 2);
             DataRow tmpDecide = getRows("select * from tsbDecideDtl").Rows[0];

@@ -1650,9 +1650,9 @@ AND (A.tsbDecideSeqPre = @tsbDecideSeqPre OR @tsbDecideSeqPre IS NULL) ;";
             string sql = "";
 
             #region #dDecideDtl where條件只有5種
-            // Each table is limited by TOP(1). If several rows share these five keys, only one of
-            // them, chosen at random, gets the new code. A row that doesn't match changes nothing
-            // and raises no error.
+            // The decision detail is limited by TOP(1); every current-year prepay, pay, estimate
+            // and offset row under these five keys gets the new code. A row that doesn't match
+            // changes nothing and raises no error.
             sql += @"
    UPDATE TOP(1)  tsbDecideDtl 
 SET 
@@ -1670,7 +1670,7 @@ AND tsbDecideSeq=@tsbDecideSeq
             // The prepay year is tied to tsbYear. Carried-over prepayments from other years
             // therefore keep their original expenditure code.
             sql += @"
-   UPDATE TOP(1)  tsbPrePayDtl 
+   UPDATE   tsbPrePayDtl 
 SET 
    tsbOutlayCode=@tsbOutlayCode
 
@@ -1686,7 +1686,7 @@ AND tsbPrePayYear= @tsbYear       -- @tsbPrePayYear 保留結轉資料用途別�
 ;";
             // The pay year is limited the same way, so carried-over pay details keep their code.
             sql += @"
-   UPDATE TOP(1)  tsbPayDtl 
+   UPDATE   tsbPayDtl 
 SET 
    tsbOutlayCode=@tsbOutlayCode
 
@@ -1704,7 +1704,7 @@ AND tsbPayYear=  @tsbYear          --@tsPayYear  保留結轉資料用途別不�
             // This table has no year limit, so the update reaches its row whatever the estimate
             // number.
             sql += @"
-   UPDATE TOP(1)  tsbEstimate 
+   UPDATE   tsbEstimate 
 SET 
    tsbOutlayCode=@tsbOutlayCode
 where    1 =1      
@@ -1719,7 +1719,7 @@ AND tsbDecideSeq=@tsbDecideSeq
             // The offset follows its pay document, so it uses the same pay-year limit as
             // tsbPayDtl.
             sql += @"
-   UPDATE TOP(1)  tsbPayOffset 
+   UPDATE   tsbPayOffset 
 SET 
    tsbOutlayCode=@tsbOutlayCode
 where    1 =1      
