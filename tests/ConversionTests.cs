@@ -107,16 +107,16 @@ namespace shareFunction01.Tests
             List<SqlParameter> tmpParameters = new List<SqlParameter>();
             string tmpInsert = DBfun.GetInsetStringFromDataTable("tsbApply", getSampleTable(), ref tmpParameters);
             Assert.Contains("tsbYear,tsbApplyNo,tsbPlanCode", tmpInsert);
-            Assert.Contains("@tsbPlanCode2", tmpInsert);
+            Assert.Contains("@tsbPlanCode_2", tmpInsert);
             Assert.Equal(6, tmpParameters.Count);
             Assert.Equal("P'01", tmpParameters[2].Value);
             Assert.Equal(DBNull.Value, tmpParameters[5].Value);
 
             tmpParameters = new List<SqlParameter>();
             string tmpUpdate = DBfun.GetUpdateStringFromDataTable("tsbApply", getSampleTable(), new List<string> { "tsbYear", "tsbApplyNo" }, ref tmpParameters);
-            Assert.Contains("tsbPlanCode = @tsbPlanCode1", tmpUpdate);
-            Assert.Contains("AND tsbApplyNo = @tsbApplyNo2", tmpUpdate);
-            Assert.DoesNotContain("tsbYear = @tsbYear1\r\n,", tmpUpdate);
+            Assert.Contains("tsbPlanCode = @tsbPlanCode_1", tmpUpdate);
+            Assert.Contains("AND tsbApplyNo = @tsbApplyNo_2", tmpUpdate);
+            Assert.DoesNotContain("tsbYear = @tsbYear_1\r\n,", tmpUpdate);
 
             string tmpDelete = DBfun.GetDelStringFromDataTable("tsbApply", getSampleTable(), new List<string> { "tsbApplyNo", "tsbPlanCode" });
             Assert.Contains("AND tsbPlanCode = 'P''01'", tmpDelete);

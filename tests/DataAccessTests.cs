@@ -26,6 +26,16 @@ namespace shareFunction01.Tests
             return new List<SqlParameter> { new SqlParameter("@y", 113), new SqlParameter("@n", tmpNo), new SqlParameter("@p", (object)tmpPlan ?? System.DBNull.Value) };
         }
 
+        private static DataTable getApplyTable()
+        {
+            DataTable tmpTable = new DataTable("tsbApply");
+            tmpTable.Columns.Add("tsbYear", typeof(int));
+            tmpTable.Columns.Add("tsbApplyNo", typeof(int));
+            tmpTable.Columns.Add("tsbPlanCode", typeof(string));
+            tmpTable.Columns.Add("tsbMoney", typeof(decimal));
+            return tmpTable;
+        }
+
         [Fact]
         public void DapperRunsReadAndWriteAndLogTheirSql()
         {
@@ -84,11 +94,7 @@ namespace shareFunction01.Tests
         public void DataTablesAreInsertedUpdatedAndDeleted()
         {
             clearTables("tsbApply");
-            DataTable tmpTable = new DataTable("tsbApply");
-            tmpTable.Columns.Add("tsbYear", typeof(int));
-            tmpTable.Columns.Add("tsbApplyNo", typeof(int));
-            tmpTable.Columns.Add("tsbPlanCode", typeof(string));
-            tmpTable.Columns.Add("tsbMoney", typeof(decimal));
+            DataTable tmpTable = getApplyTable();
             tmpTable.Rows.Add(113, 1, "P01", 100m);
             tmpTable.Rows.Add(113, 2, "P02", 200m);
             DataSet tmpSet = new DataSet();
@@ -118,6 +124,39 @@ namespace shareFunction01.Tests
             tmpTable.Rows.RemoveAt(1);
             DBfun.DelDataFromDataTable(ConnStr, tmpSet, tmpKeys);
             Assert.Equal(2, (int)getRows("select tsbApplyNo from tsbApply").Rows[0][0]);
+        }
+
+        [Fact]
+        public void DataTableRunsKeepEveryRowAndValue()
+        {
+            clearTables("tsbApply");
+            DataTable tmpTable = getApplyTable();
+            // 600 rows of 4 columns are 2,400 parameters, more than SQL Server takes in one request.
+            for (int i = 1; i <= 600; i++)
+                tmpTable.Rows.Add(113, i, i == 1 ? "%%" : "", 1m);
+            DataSet tmpSet = new DataSet();
+            tmpSet.Tables.Add(tmpTable);
+
+            Assert.Equal(600, DBfun.InsertDataFromDataTable(ConnStr, tmpSet));
+            Assert.Equal(600, DBfun.UpdateDataFromDataTable(ConnStr, tmpSet, new List<string> { "tsbYear", "tsbApplyNo" }));
+            Assert.Equal("%%", getRows("select tsbPlanCode from tsbApply where tsbApplyNo = 1").Rows[0][0]);
+            Assert.Equal(599, getRows("select * from tsbApply where tsbPlanCode = ''").Rows.Count);
+
+            // With none of the key columns in the table, nothing is updated or deleted.
+            Assert.Throws<ArgumentException>(() => DBfun.UpdateDataFromDataTable(ConnStr, tmpSet, new List<string> { "tsbNo" }));
+            Assert.Throws<ArgumentException>(() => DBfun.DelDataFromDataTable(ConnStr, tmpSet, new List<string>()));
+            Assert.Equal(600, getRows("select * from tsbApply where tsbMoney = 1").Rows.Count);
+
+            // A bit and a binary column are written back as SQL literals.
+            getRows("CREATE TABLE tsbFlagTest (tsbNo int, tsbFlag bit, tsbCode varbinary(8), tsbMemo nvarchar(20))");
+            putRow("tsbFlagTest", new { tsbNo = 1, tsbFlag = true, tsbCode = new byte[] { 1, 171 }, tsbMemo = "a" });
+            DataTable tmpEdit = new DataTable();
+            tmpEdit.Columns.Add("tsbMemo", typeof(string));
+            tmpEdit.Rows.Add("b");
+            string tmpUpdate = UpdateSqlBuilder.getExtra_UpdateData("tsbFlagTest", new Dictionary<string, object> { { "tsbNo", 1 } }, tmpEdit);
+            Assert.Contains("tsbFlag = 1", tmpUpdate);
+            getRows(tmpUpdate);
+            Assert.Equal(new byte[] { 1, 171 }, getRows("select tsbCode from tsbFlagTest").Rows[0][0]);
         }
     }
 }

@@ -269,7 +269,7 @@ namespace shareFunction01
       finally
       {
         // 只有Dapper自己開啟Connection才會關閉
-        if (tmpConn == null && tmpTran == null) //只有當tmpConn == null && tmpTran == null，Dapper才關閉
+        if (tmpConn == null) //只有當tmpConn == null，Dapper才關閉
           oConn.Close();
       }
 
@@ -316,7 +316,7 @@ namespace shareFunction01
       finally
       {
         // 只有Dapper自己開啟Connection才會關閉
-        if (tmpConn == null && tmpTran == null) //只有當tmpConn == null && tmpTran == null，Dapper才關閉
+        if (tmpConn == null) //只有當tmpConn == null，Dapper才關閉
           oConn.Close();
       }
     }
@@ -407,7 +407,7 @@ string tmpSQL
       finally
       {
         // 只有Dapper自己開啟Connection才會關閉
-        if (tmpConn == null && tmpTran == null) //只有當tmpConn == null && tmpTran == null，Dapper才關閉
+        if (tmpConn == null) //只有當tmpConn == null，Dapper才關閉
           oConn.Close();
       }
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -96,9 +97,8 @@ namespace shareFunction01
                         foreach (SqlParameter t in tmpParameters)
                         {
                             // Parameters whose value is the literal text "Empty" are sent as an
-                            // empty string. A parameter with a null Value throws here, since
-                            // Equals is called on it.
-                            if ((t.Value.Equals("Empty")))
+                            // empty string.
+                            if ("Empty".Equals(t.Value))
                             {
                                 tmpCmd.Parameters.AddWithValue(t.ParameterName, string.Empty);
                             }
@@ -136,17 +136,35 @@ namespace shareFunction01
         {
             string tmpSQLstr = "";
             int tmpReturn = 0;
-            foreach (DataTable dt in tmpDataSet.Tables)
+            foreach (DataTable dt in getParameterBatches(tmpDataSet))
             {
                 List<SqlParameter> tmpParameters = new List<SqlParameter>();
-                // A fresh parameter list per table, because one command runs each table's
-                // statements and names restart at 1 for every table.
+                // A fresh parameter list per batch, because one command runs each batch's
+                // statements and names restart at 1 for every batch.
                 tmpSQLstr = GetInsetStringFromDataTable(dt.TableName, dt, ref tmpParameters);
                 tmpReturn += myRunSQLCmd(tmpSQLstr, tmpConnectionTxt, tmpParameters);
 
             }
             return tmpReturn;
 
+        }
+
+        /// <summary>
+        /// 把DataSet內各DataTable依筆數分批：SQL Server一次最多收2100個參數，每筆每欄一個參數
+        /// </summary>
+        private static IEnumerable<DataTable> getParameterBatches(DataSet tmpDataSet)
+        {
+            foreach (DataTable tmpTable in tmpDataSet.Tables)
+            {
+                int tmpBatchRows = Math.Max(1, 2000 / Math.Max(1, tmpTable.Columns.Count));
+                for (int tmpStart = 0; tmpStart < tmpTable.Rows.Count; tmpStart += tmpBatchRows)
+                {
+                    DataTable tmpBatch = tmpTable.Clone();
+                    foreach (DataRow tmpRow in tmpTable.Rows.Cast<DataRow>().Skip(tmpStart).Take(tmpBatchRows))
+                        tmpBatch.ImportRow(tmpRow);
+                    yield return tmpBatch;
+                }
+            }
         }
 
         /// <summary>產出Insert字串 備註:最後一定要多一行 ; + System.Environment.NewLine 結尾，不然下面多筆執行insert sql會錯誤
@@ -169,15 +187,14 @@ namespace shareFunction01
                 foreach (DataColumn dc in tmpInsertData.Columns)
                 {
                     tmpColumn = tmpColumn + dc.ColumnName + ",";
-                    // Parameter names are the column name plus the 1-based row index, e.g. column
-                    // Qty on row 3 becomes @Qty3, so every row in one batch gets distinct names. A
-                    // column name ending in a digit can collide: Qty1 on row 1 and Qty on row 11
-                    // both give @Qty11.
-                    string tmpword = tmpParaname.Replace("{@paraname}", dc.ColumnName + tmpRowindex.ToString());
+                    // Parameter names are the column name, '_' and the 1-based row index, e.g.
+                    // column Qty on row 3 becomes @Qty_3, so every row in one batch gets distinct
+                    // names, also for column names that end in a digit.
+                    string tmpword = tmpParaname.Replace("{@paraname}", dc.ColumnName + "_" + tmpRowindex.ToString());
                     tmpColumnvalue = tmpColumnvalue + tmpword + "," + System.Environment.NewLine;
-                    // dbVal is computed before the DBNull check; for DBNull, ToString() gives "",
-                    // so DoCleanInput also yields DBNull.Value, and both branches agree.
-                    var dbVal = DoCleanInput(dr[dc]);
+                    // The value goes as a parameter just as the row holds it, so empty text or
+                    // text of symbols alone is stored as it is.
+                    var dbVal = dr[dc];
                     //20200907 date為空時會有問題
                     if (dr[dc] != DBNull.Value)
                         tmpParameter.Add(new SqlParameter(tmpword, dbVal));
@@ -222,8 +239,8 @@ namespace shareFunction01
             {
                 // The template already ends with ';' and another ';' is appended below, giving an
                 // empty statement that SQL Server accepts. "where 1= 1" lets each key condition
-                // start with AND; with no key columns present, the UPDATE has no filter and
-                // touches every row.
+                // start with AND; a table with none of the key columns is refused below, so no
+                // UPDATE goes out without a filter.
                 string tmpLogid = "\r\nUpdate    {@replace_Table}\r\nset\r\n   {@replace_UpdateData}\r\nwhere  1= 1\r\n {@where}  ;";
                 string tmpColumn = " {@column} = {@paraname}";
                 string tmpWhere = "AND {@column} = {@paraname}";
@@ -239,8 +256,8 @@ namespace shareFunction01
                     {
                         //Where
                         string tmpValue = "";
-                        var dbVal = DoCleanInput(dr[dc]);
-                        string tmpword = tmpParaname.Replace("{@paraname}", dc.ColumnName + tmpRowindex.ToString());
+                        var dbVal = dr[dc];
+                        string tmpword = tmpParaname.Replace("{@paraname}", dc.ColumnName + "_" + tmpRowindex.ToString());
                         tmpValue = tmpWhere.
                             Replace("{@column}", dc.ColumnName).
                             Replace("{@paraname}", tmpword) + System.Environment.NewLine;
@@ -255,8 +272,8 @@ namespace shareFunction01
                     {
                         //Column data
                         string tmpValue = "";
-                        var dbVal = DoCleanInput(dr[dc]);
-                        string tmpword = tmpParaname.Replace("{@paraname}", dc.ColumnName + tmpRowindex.ToString());
+                        var dbVal = dr[dc];
+                        string tmpword = tmpParaname.Replace("{@paraname}", dc.ColumnName + "_" + tmpRowindex.ToString());
                         tmpValue = tmpColumn.
                             Replace("{@column}", dc.ColumnName).
                             Replace("{@paraname}", tmpword) + System.Environment.NewLine;
@@ -276,6 +293,8 @@ namespace shareFunction01
                     // stays, which SQL ignores.
                     tmpUpdateData1 = tmpUpdateData1.Remove(tmpUpdateData1.LastIndexOf(','), 1);
                 }
+                if (tmpFinalWhere.Length == 0)
+                    throw new ArgumentException("資料表 " + tmpTableName + " 沒有任何更新條件欄位(tmpKey)，不可更新整個資料表");
                 tmpLogid = tmpLogid.
                     Replace("{@replace_Table}", tmpTableName).
                     Replace("{@replace_UpdateData}", tmpUpdateData1).
@@ -292,7 +311,7 @@ namespace shareFunction01
         {
             string tmpSQLstr = "";
             int tmpReturn = 0;
-            foreach (DataTable dt in tmpDataSet.Tables)
+            foreach (DataTable dt in getParameterBatches(tmpDataSet))
             {
                 List<SqlParameter> tmpParameters = new List<SqlParameter>();
                 tmpSQLstr = GetUpdateStringFromDataTable(dt.TableName, dt, tmpKey, ref tmpParameters);
@@ -351,7 +370,7 @@ namespace shareFunction01
                         else if (dc.DataType == typeof(System.DateTime))
                             tmpValue = tmpWhere.
                                 Replace("{@column}", dc.ColumnName).
-                                Replace("{@column_value}", "'" + Convert.ToDateTime(dr[dc]).ToString("yyyy/MM/dd HH:mm:ss") + "'") + System.Environment.NewLine;
+                                Replace("{@column_value}", dr[dc] == DBNull.Value ? "Null" : "'" + Convert.ToDateTime(dr[dc]).ToString("yyyy/MM/dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + "'") + System.Environment.NewLine;
                         else if (dc.DataType == typeof(int) | dc.DataType == typeof(System.Int16) | dc.DataType == typeof(System.Int64))
                         {
                             tmpValue = tmpWhere.
@@ -366,7 +385,7 @@ namespace shareFunction01
 
                             tmpValue = tmpWhere.
                                 Replace("{@column}", dc.ColumnName).
-                                Replace("{@column_value}", result.ToString()) + System.Environment.NewLine;
+                                Replace("{@column_value}", result.ToString(CultureInfo.InvariantCulture)) + System.Environment.NewLine;
                         }
                         else if (dc.DataType == typeof(double))
                         {
@@ -374,7 +393,7 @@ namespace shareFunction01
                             double.TryParse(dbValue, out result);
                             tmpValue = tmpWhere.
                                 Replace("{@column}", dc.ColumnName).
-                                Replace("{@column_value}", result.ToString()) + System.Environment.NewLine;
+                                Replace("{@column_value}", result.ToString(CultureInfo.InvariantCulture)) + System.Environment.NewLine;
                         }
                         else
                             tmpValue = tmpWhere.
@@ -386,6 +405,8 @@ namespace shareFunction01
                     }
                 }
 
+                if (tmpFinalWhere.Length == 0)
+                    throw new ArgumentException("資料表 " + tmpTableName + " 沒有任何刪除條件欄位(tmpKey)，不可刪除整個資料表");
                 tmpLogid = tmpLogid.
                     Replace("{@replace_Table}", tmpTableName).
                     Replace("{@where}", tmpFinalWhere);
@@ -481,7 +502,7 @@ namespace shareFunction01
                     {
                         foreach (SqlParameter t in tmpParameters)
                         {
-                            if ((t.Value.Equals("Empty")))
+                            if ("Empty".Equals(t.Value))
                             {
                                 tmpCmd.Parameters.AddWithValue(t.ParameterName, string.Empty);
                             }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Linq;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 
 using MyLibrary;
 
@@ -31,8 +32,10 @@ where  1= 1
             foreach (KeyValuePair<string, Object> item in tmpPara)
             {
                 tmpwhere += tmpwStr.Replace("{@column}", item.Key) + Environment.NewLine;
-                tmpWhereStr += " AND " + item.Key + "=" + (item.Value is string ? "'" + ((string)item.Value).Replace("'", "''") + "'" : (item.Value).ToString()) + Environment.NewLine;
-                tmpSqlArrayList.Add(new System.Data.SqlClient.SqlParameter("@" + item.Key, item.Value));
+                tmpWhereStr += " AND " + item.Key + "=" + (item.Value is string ? "'" + ((string)item.Value).Replace("'", "''") + "'"
+                    : item.Value is DateTime ? "'" + ((DateTime)item.Value).ToString("yyyy/MM/dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + "'"
+                    : Convert.ToString(item.Value ?? "NULL", CultureInfo.InvariantCulture)) + Environment.NewLine;
+                tmpSqlArrayList.Add(new System.Data.SqlClient.SqlParameter("@" + item.Key, item.Value ?? DBNull.Value));
                 //把參數組成 sqlpatameter inarray
             }
             tmpSql = tmpSql.Replace("{@replace_Table}", tmpTableName).Replace("{@where}", tmpwhere);
@@ -66,10 +69,16 @@ where  1= 1
                                         .Replace("{@column_value}", "'" + tmpColumnValue.Replace("'", "''") + "'") + Environment.NewLine;
                                 else if (item2.DataType == typeof(DateTime))
                                     tmpCdata = tmpColumnEditValue.Replace("{@column}", item2.ColumnName)
-                                        .Replace("{@column_value}", "'" + Convert.ToDateTime(item[item2]).ToString("yyyy/MM/dd HH:mm:ss") + "'") + Environment.NewLine;
+                                        .Replace("{@column_value}", "'" + Convert.ToDateTime(item[item2]).ToString("yyyy/MM/dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + "'") + Environment.NewLine;
+                                else if (item2.DataType == typeof(bool))
+                                    tmpCdata = tmpColumnEditValue.Replace("{@column}", item2.ColumnName)
+                                        .Replace("{@column_value}", (bool)item[item2] ? "1" : "0") + Environment.NewLine;
+                                else if (item2.DataType == typeof(byte[]))
+                                    tmpCdata = tmpColumnEditValue.Replace("{@column}", item2.ColumnName)
+                                        .Replace("{@column_value}", "0x" + BitConverter.ToString((byte[])item[item2]).Replace("-", "")) + Environment.NewLine;
                                 else
                                     tmpCdata = tmpColumnEditValue.Replace("{@column}", item2.ColumnName)
-                                        .Replace("{@column_value}", tmpColumnValue) + Environment.NewLine;
+                                        .Replace("{@column_value}", Convert.ToString(item[item2], CultureInfo.InvariantCulture)) + Environment.NewLine;
 
                                 tmpEdit += tmpCdata;
                             }

@@ -201,6 +201,15 @@ public class TdsSession
             if (index == 0) sql = (string)value;
             else if (index > 1) parameters.Add((name, value));
         }
+        // SQL Server takes at most 2100 parameters in one request, @stmt and @params included.
+        if (parameters.Count + 2 > 2100)
+        {
+            var w = new Writer();
+            w.Error(8003, "The incoming request has too many parameters. The server supports a maximum of 2100 parameters.");
+            w.Done(0xFD, 0x0002, 0, 0);
+            Send(w);
+            return;
+        }
         RunBatch(sql, parameters, true);
     }
 

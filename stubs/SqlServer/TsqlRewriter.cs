@@ -68,7 +68,10 @@ public static class TsqlRewriter
             }
             if (char.IsDigit(c) || (c == '.' && char.IsDigit(At(sql, i + 1))))
             {
-                int start = i; while (i < sql.Length && (char.IsDigit(sql[i]) || sql[i] == '.')) i++;
+                int start = i;
+                // 0x01AB is a binary literal, written the same way in MariaDB.
+                if (c == '0' && (At(sql, i + 1) == 'x' || At(sql, i + 1) == 'X')) { i += 2; while (i < sql.Length && Uri.IsHexDigit(sql[i])) i++; }
+                while (i < sql.Length && (char.IsDigit(sql[i]) || sql[i] == '.')) i++;
                 toks.Add(new Tok(TokKind.Num, sql[start..i])); continue;
             }
             if (IsWordChar(c))
@@ -292,6 +295,8 @@ public static class TsqlRewriter
                 toks.Add(new Tok(TokKind.Quoted, t.Text));
             else if (t.Is("money") && !(prev != null && prev.Is("AS")))
                 toks.AddRange(Tokenize("DECIMAL(19,4)"));
+            else if (t.Is("bit") && !(prev != null && prev.Is("AS")))
+                toks.AddRange(Tokenize("BOOLEAN")); // reads back as a bool, as SQL Server's bit does
             else if (t.Is("datetime") && !(prev != null && prev.Is("AS")))
                 toks.AddRange(Tokenize("DATETIME(3)")); // keeps milliseconds, as SQL Server's datetime does
             else if (t.Is("ISNULL") && i + 1 < input.Count && input[i + 1].IsP("("))
