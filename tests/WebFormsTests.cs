@@ -72,6 +72,7 @@ namespace shareFunction01.Tests
         {
             Panel tmpPanel = new Panel { ID = "pnlSearch" };
             tmpPanel.Controls.Add(new TextBox { ID = "txttsbYear", Text = "112" });
+            tmpPanel.Controls.Add(new TextBox { ID = "txtPayeeName", Text = "Wang" });
             tmpPanel.Controls.Add(new TextBox { ID = "txtName", Text = "Chen';--" });
             DropDownList tmpList = new DropDownList { ID = "ddlPlanCode" };
             tmpList.Items.Add(new ListItem("")); tmpList.Items.Add(new ListItem("P01"));
@@ -85,11 +86,13 @@ namespace shareFunction01.Tests
 
             Page tmpPage = new Page();
             tmpPage.Controls.Add(new TextBox { ID = "txttsbYear" });
+            tmpPage.Controls.Add(new TextBox { ID = "txtName" });
             DropDownList tmpBack = new DropDownList { ID = "ddlPlanCode" };
             tmpBack.Items.Add(new ListItem("")); tmpBack.Items.Add(new ListItem("P01"));
             tmpPage.Controls.Add(tmpBack);
             DataFunc.SetSearchValue(tmpSearch, tmpPage.Controls);
             Assert.Equal("113", ((TextBox)tmpPage.FindControl("txttsbYear")).Text);
+            Assert.Equal("Chen--", ((TextBox)tmpPage.FindControl("txtName")).Text);
             Assert.Equal("P01", tmpBack.SelectedValue);
         }
 

@@ -197,10 +197,9 @@ namespace shareFunction01
                 foreach (Control tmpItem in Controls)
                 {
                     string ControlName = tmpItem.ClientID.Substring(loseChar);
-                    // Matches by substring, so the first key that contains the name wins, and a
-                    // similar longer name can pick up the wrong value. When nothing matches, the
-                    // value is null.
-                    var checkedValue = Search.FirstOrDefault(x => x.Key.Contains(ControlName));
+                    // Matches the key with the same name, so a similar longer name never lends
+                    // its value. When nothing matches, the value is null.
+                    var checkedValue = Search.FirstOrDefault(x => x.Key == ControlName);
 
                     if (tmpItem is TextBox)
                         ((TextBox)tmpItem).Text = checkedValue.Value;
