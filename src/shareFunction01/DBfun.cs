@@ -192,14 +192,10 @@ namespace shareFunction01
                     // names, also for column names that end in a digit.
                     string tmpword = tmpParaname.Replace("{@paraname}", dc.ColumnName + "_" + tmpRowindex.ToString());
                     tmpColumnvalue = tmpColumnvalue + tmpword + "," + System.Environment.NewLine;
-                    // The value goes as a parameter just as the row holds it, so empty text or
-                    // text of symbols alone is stored as it is.
-                    var dbVal = dr[dc];
+                    // The value goes as a parameter just as the row holds it (DBNull as NULL), so
+                    // empty text or text of symbols alone is stored as it is.
                     //20200907 date為空時會有問題
-                    if (dr[dc] != DBNull.Value)
-                        tmpParameter.Add(new SqlParameter(tmpword, dbVal));
-                    else
-                        tmpParameter.Add(new SqlParameter(tmpword, DBNull.Value));
+                    tmpParameter.Add(new SqlParameter(tmpword, dr[dc]));
 
                 }
                 // Removes only the trailing comma; with no columns the lists stay empty and the
@@ -256,15 +252,11 @@ namespace shareFunction01
                     {
                         //Where
                         string tmpValue = "";
-                        var dbVal = dr[dc];
                         string tmpword = tmpParaname.Replace("{@paraname}", dc.ColumnName + "_" + tmpRowindex.ToString());
                         tmpValue = tmpWhere.
                             Replace("{@column}", dc.ColumnName).
                             Replace("{@paraname}", tmpword) + System.Environment.NewLine;
-                        if (dr[dc] != DBNull.Value)
-                            tmpParameter.Add(new SqlParameter(tmpword, dbVal));
-                        else
-                            tmpParameter.Add(new SqlParameter(tmpword, DBNull.Value));
+                        tmpParameter.Add(new SqlParameter(tmpword, dr[dc]));
 
                         tmpFinalWhere = tmpFinalWhere + tmpValue + System.Environment.NewLine;
                     }
@@ -272,16 +264,12 @@ namespace shareFunction01
                     {
                         //Column data
                         string tmpValue = "";
-                        var dbVal = dr[dc];
                         string tmpword = tmpParaname.Replace("{@paraname}", dc.ColumnName + "_" + tmpRowindex.ToString());
                         tmpValue = tmpColumn.
                             Replace("{@column}", dc.ColumnName).
                             Replace("{@paraname}", tmpword) + System.Environment.NewLine;
                         //parameter
-                        if (dr[dc] != DBNull.Value)
-                            tmpParameter.Add(new SqlParameter(tmpword, dbVal));
-                        else
-                            tmpParameter.Add(new SqlParameter(tmpword, DBNull.Value));
+                        tmpParameter.Add(new SqlParameter(tmpword, dr[dc]));
 
                         tmpUpdateData1 = tmpUpdateData1 + tmpValue + ",";
                     }
